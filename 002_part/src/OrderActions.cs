@@ -1,0 +1,10 @@
+using UnityEngine;
+
+public class OrderActions : MonoBehaviour
+{
+    /// <summary>
+    /// Both bounds are exposed independently; minLifetime should not exceed maxLifetime.
+    /// </summary>
+    public float minLifetime;
+    public float maxLifetime;
+}

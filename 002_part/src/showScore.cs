@@ -1,0 +1,10 @@
+using UnityEngine;
+using TMPro;
+
+public class showScore : MonoBehaviour
+{
+    /// <summary>
+    /// Assigned in the Inspector.
+    /// </summary>
+    public TextMeshProUGUI scoreText;
+}
