@@ -4,10 +4,8 @@ using System.Collections;
 using UnityEngine.SceneManagement;
 using TMPro;
 
-public class desk_controller : MonoBehaviour
+public partial class desk_controller : MonoBehaviour
 {
-    public GameObject prefabJoke;
-    public float imageChangeTime;
     public Texture[] textures;
 
     IEnumerator EsperarRespuesta()

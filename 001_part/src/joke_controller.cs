@@ -4,12 +4,8 @@ using System.Collections;
 using UnityEngine.SceneManagement;
 using TMPro;
 
-public class joke_controller : MonoBehaviour
+public partial class joke_controller : MonoBehaviour
 {
-    public Material cubeMaterial;
-    public float imageChangeTime;
-    public Texture[] textures;
-
     IEnumerator EsperarRespuesta()
 	{
 		// Only waits imageChangeTime seconds; cubeMaterial and textures are not touched.

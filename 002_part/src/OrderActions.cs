@@ -7,4 +7,11 @@ public class OrderActions : MonoBehaviour
     /// </summary>
     public float minLifetime;
     public float maxLifetime;
+
+    public string orderName;
+
+    public void SetName(string name)
+    {
+        orderName = name;
+    }
 }

@@ -2,7 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class desk_controller : MonoBehaviour
+public partial class desk_controller : MonoBehaviour
 {
     // Referência ao prefab da piada que você deseja instanciar
     public GameObject prefabJoke;
@@ -12,6 +12,12 @@ public class desk_controller : MonoBehaviour
     public float imageChangeTime;
 
     public Sprite[] sprites;
+
+    void Start()
+    {
+        StartCoroutine(ChangeImage(mainJoke));
+        StartCoroutine(EsperarRespuesta());
+    }
 
     /// <summary>
     /// The parameter is unused; the sprite always changes on mainJoke, never on the passed object.

@@ -2,7 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class joke_controller : MonoBehaviour
+public partial class joke_controller : MonoBehaviour
 {
     // Referência ao material que você deseja alterar
     public Material cubeMaterial;
@@ -11,6 +11,11 @@ public class joke_controller : MonoBehaviour
     public float imageChangeTime;
 
     public Texture[] textures;
+
+    void Start()
+    {
+        StartCoroutine(ChangeImage());
+    }
 
     // Coroutine para trocar as imagens
     IEnumerator ChangeImage()
