@@ -162,6 +162,7 @@ namespace Garberia.Comment2GPT.GptCore
                         Log.Information("Performed chat");
                     }
                     break;
+                case RequestAction.CustomPrompt:
                 case RequestAction.Edit:
                     {
                         Log.Information("Requesting editing");
