@@ -156,7 +156,7 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
                         case CodeLensCommandTypes.GoBack:
                             target.CommandGoBack();
                             break;
-                        case CodeLensCommandTypes.CopyMessage:
+                        case CodeLensCommandTypes.CopyMessageToClipboard:
                             target.CommandCopyMessage();
                             break;
                         case CodeLensCommandTypes.EditPrompts:
@@ -645,11 +645,11 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
             Log.Debug("Request params: {@RequestParams}", requestParams);
 
             IAiService aiService;
-            if (requestParams.Platform == Platform.GptWebApi || requestParams.Platform == Platform.GptChat)
+            if (requestParams.Platform == Platform.OpenAI || requestParams.Platform == Platform.AzureOpenAI)
             {
                 aiService = AIService.GetInstance(requestParams);
             }
-            else if (requestParams.Platform == Platform.GeminiBard || requestParams.Platform == Platform.GeminiChat)
+            else if (requestParams.Platform == Platform.GoogleAi || requestParams.Platform == Platform.VertexAi)
             {
                 aiService = GeminiAiService.GetInstance(requestParams);
             }

@@ -36,5 +36,10 @@ namespace Garberia.UnityCodeAssist.ProjectData
         public bool IsDisplayingCopyButtonForCode = true;
         public bool IsErrorTrackingEnabled = true;
         public bool IsAnalyticEnabled = true;
+
+        /// <summary>
+        /// The CodeLens prompts as CSV rows of title, kind (Tell or Edit) and prompt.
+        /// </summary>
+        public string CodeLens2GptPrompts = "Explain,Tell,Explain what this method does\r\nDocument,Edit,Add documentation comments to this method";
     }
 }
