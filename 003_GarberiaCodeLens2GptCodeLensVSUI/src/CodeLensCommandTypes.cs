@@ -1,4 +1,4 @@
-namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
+namespace Garberia.CodeLens2Gpt.CodeLensVS
 {
     /// <summary>
     /// The commands of the CodeLens details pane.

@@ -1,5 +1,4 @@
 using Garberia.UnityCodeAssist.ProjectData;
-using Garberia.UnityCodeAssist.ProjectData.GameAnalytics;
 using Serilog;
 using VSettings = Garberia.UnityCodeAssist.ProjectData.VSSettings;
 

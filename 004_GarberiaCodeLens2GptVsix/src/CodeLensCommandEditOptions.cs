@@ -1,4 +1,5 @@
 using Garberia.CodeLens2Gpt.CodeLensVS;
+using Garberia.Comment2GPT.VSIX;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using System;

@@ -103,7 +103,7 @@ namespace Garberia.CodeLens2Gpt.Vsix
             {
                 ThreadHelper.ThrowIfNotOnUIThread(nameof(Execute));
 
-                Serilog.Log.Information("Command {Command} is chosen", CodeLensCommandTypes.EditPrompt.ToString());
+                Serilog.Log.Information("Command {Command} is chosen", CodeLensCommandTypes.EditPrompts.ToString());
                 Garberia.UnityCodeAssist.ProjectData.AnalyticsCodeLens2Gpt.AddDesignEvent("Command:" + nameof(CodeLensCommandEditPrompts));
 
                 // The argument is checked the same way as in the other commands even though the

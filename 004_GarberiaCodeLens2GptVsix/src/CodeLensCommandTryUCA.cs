@@ -108,7 +108,7 @@ namespace Garberia.CodeLens2Gpt.Vsix
 
                 // This command takes no argument; every invocation logs, counts, and shows the
                 // box.
-                Serilog.Log.Information("Command {Command} is chosen", CodeLensCommandTypes.UCA.ToString());
+                Serilog.Log.Information("Command {Command} is chosen", CodeLensCommandTypes.TryUnityCodeAssist.ToString());
                 Garberia.UnityCodeAssist.ProjectData.AnalyticsCodeLens2Gpt.AddDesignEvent("Command:" + nameof(CodeLensCommandTryUCA));
 
                 // CurrentCulture formats the text for the user's locale; the result names this

@@ -206,6 +206,7 @@ namespace Garberia.Comment2GPT.VSIX
             s.IsDisplayingCopyButtonForCode = IsDisplayingCopyButtonForCode;
             s.IsErrorTrackingEnabled = IsErrorTrackingEnabled;
             s.IsAnalyticEnabled = IsAnalyticsEnabled;
+            s.CodeLens2GptPrompts = CodeLens2GptPrompts;
 
             // This runs after IsAnalyticEnabled is written, because Start reads that setting and
             // returns early if it is still false.
@@ -277,6 +278,14 @@ namespace Garberia.Comment2GPT.VSIX
         [DisplayName("Analytics")]
         [Description("Gather usage statistics anonymously for a better user experience")]
         public bool IsAnalyticsEnabled { get; set; } = true;
+
+        /// <summary>
+        /// Written by the Edit Prompts window, as CSV rows of title, kind and prompt.
+        /// </summary>
+        [Category("CodeLens")]
+        [DisplayName("Prompts")]
+        [Description("The prompts listed in CodeLens. Edit them in the Edit Prompts window")]
+        public string CodeLens2GptPrompts { get; set; } = VSSettings.Instance.CodeLens2GptPrompts;
 
     }
 
