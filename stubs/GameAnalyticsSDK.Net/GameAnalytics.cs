@@ -10,7 +10,6 @@ namespace GameAnalyticsSDK.Net
         public static bool IsInitialized { get; private set; }
         public static bool IsSessionActive { get; private set; }
         public static int InitializeCount { get; private set; }
-        public static int SessionCount { get; private set; }
         public static List<(string eventId, double? value)> DesignEvents { get; } = new List<(string, double?)>();
 
         public static void ConfigureBuild(string build)
@@ -29,7 +28,6 @@ namespace GameAnalyticsSDK.Net
             if (!IsInitialized || IsSessionActive)
                 return;
             IsSessionActive = true;
-            SessionCount++;
         }
 
         public static void EndSession()

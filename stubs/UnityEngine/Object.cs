@@ -140,7 +140,7 @@ namespace UnityEngine
     {
         public Vector3 position;
         public Quaternion rotation = Quaternion.identity;
-        public Transform parent { get; private set; }
+        Transform parent;
         internal readonly List<Transform> children = new List<Transform>();
 
         public void SetParent(Transform newParent)

@@ -14,8 +14,6 @@ namespace UnityEngine
             this.y = y;
             this.z = z;
         }
-
-        public override string ToString() => $"({x}, {y}, {z})";
     }
 
     public struct Quaternion
