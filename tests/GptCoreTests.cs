@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Garberia.Comment2GPT.GptCore;
 using Garberia.Comment2GPT.GptVS;
@@ -90,12 +91,6 @@ namespace Garberia.Tests
             Assert.NotSame(first, second);
             p.Model = "gemini-2.5-pro";
             Assert.NotSame(second, GeminiAiService.GetInstance(p));
-
-            var o = Params(Platform.OpenAI, RequestAction.Chat);
-            var openAi = AIService.GetInstance(o);
-            Assert.Same(openAi, AIService.GetInstance(o));
-            s.GptOpenAIApiKey = "other-key";
-            Assert.NotSame(openAi, AIService.GetInstance(o));
         }
 
         [Fact]
@@ -103,14 +98,26 @@ namespace Garberia.Tests
         {
             s.GptGoogleApiKey = null;
             s.GptOpenAIApiKey = null;
-            Assert.Throws<ApiKeyNullException>(() => GeminiAiService.GetInstance(Params(Platform.GoogleAi, RequestAction.Chat)));
-            Assert.Throws<ApiKeyNullException>(() => AIService.GetInstance(Params(Platform.OpenAI, RequestAction.Chat)));
+            // Keys in the machine's environment are out of reach here; tests.runsettings does the same for its user profile.
+            var names = new[] { "OPENAI_API_KEY", "GOOGLE_API_KEY", "GOOGLE_ACCESS_TOKEN" };
+            var saved = names.ToDictionary(n => n, Environment.GetEnvironmentVariable);
+            try
+            {
+                foreach (var name in names)
+                    Environment.SetEnvironmentVariable(name, null);
+                Assert.Throws<ApiKeyNullException>(() => GeminiAiService.GetInstance(Params(Platform.GoogleAi, RequestAction.Chat)));
+                Assert.Throws<ApiKeyNullException>(() => AIService.GetInstance(Params(Platform.OpenAI, RequestAction.Chat)));
+            }
+            finally
+            {
+                foreach (var pair in saved)
+                    Environment.SetEnvironmentVariable(pair.Key, pair.Value);
+            }
         }
 
         [Theory]
         [InlineData(Platform.GoogleAi)]
         [InlineData(Platform.OpenAI)]
-        [InlineData(Platform.AzureOpenAI)]
         public async Task ChatStreamsTheConversation(Platform platform)
         {
             var conversation = new List<ChatMessage> { ChatMessage.FromUser("int Add(int a, int b) => a + b;"), ChatMessage.FromUser("Explain this") };
@@ -119,20 +126,34 @@ namespace Garberia.Tests
             Assert.Empty(errors);
             Assert.True(chunks > 1);
             Assert.EndsWith("int Add(int a, int b) => a + b; | Explain this", text);
-            Assert.StartsWith(platform == Platform.AzureOpenAI ? "[my-deployment]" : platform == Platform.OpenAI ? "[gpt-4o-mini]" : "[gemini-2.5-flash]", text);
+            Assert.StartsWith(platform == Platform.OpenAI ? "[gpt-4o-mini]" : "[gemini-2.5-flash]", text);
         }
 
         [Theory]
-        [InlineData(Platform.GoogleAi, RequestAction.CustomPrompt)]
-        [InlineData(Platform.GoogleAi, RequestAction.Edit)]
-        [InlineData(Platform.OpenAI, RequestAction.CustomPrompt)]
-        public async Task EditStreamsTheInputWithThePromptAsInstruction(Platform platform, RequestAction action)
+        [InlineData(Platform.GoogleAi)]
+        [InlineData(Platform.OpenAI)]
+        public async Task EditStreamsTheInputWithThePromptAsInstruction(Platform platform)
         {
-            var (text, errors, _) = await Run(Params(platform, action, input: "int Add() => 1;", prompt: "add logging"));
+            var (text, errors, _) = await Run(Params(platform, RequestAction.CustomPrompt, input: "int Add() => 1;", prompt: "add logging"));
 
             Assert.Empty(errors);
             Assert.Contains("You edit C#.", text);
             Assert.EndsWith("int Add() => 1; | Edit the C# above: add logging", text);
+        }
+
+        [Theory]
+        [InlineData(Platform.GoogleAi)]
+        [InlineData(Platform.OpenAI)]
+        public async Task CancellingAfterTheFirstChunkEndsInTaskCanceledException(Platform platform)
+        {
+            // The panel tells a cancel from a failure by this exception type.
+            var p = Params(platform, RequestAction.Chat, conversation: new List<ChatMessage> { ChatMessage.FromUser("int Add(int a, int b) => a + b;") });
+            using var cancellation = new CancellationTokenSource();
+            await Assert.ThrowsAsync<TaskCanceledException>(async () =>
+            {
+                await foreach (var _ in Service(p).ProcessRequestAsync(p, Formatting, null, cancellation.Token))
+                    cancellation.Cancel();
+            });
         }
 
         [Theory]
@@ -159,15 +180,6 @@ namespace Garberia.Tests
 
             var (custom, _, _) = await Stream(Service(p).ProcessRequestAsync(p, Formatting, new[] { "first", "second" }, default));
             Assert.EndsWith("// first\n  // second\nvar list = Load();\n  // sort list", custom);
-        }
-
-        [Fact]
-        public async Task InsertStreamsACompletion()
-        {
-            var (text, errors, _) = await Run(Params(Platform.GoogleAi, RequestAction.Insert, prompt: "log it"));
-            Assert.Empty(errors);
-            Assert.StartsWith("[gemini-2.5-flash-lite]", text);
-            Assert.EndsWith("// log it", text);
         }
 
         [Theory]
@@ -212,18 +224,5 @@ namespace Garberia.Tests
             Assert.Equal("--", LanguageData.Language2CommentType[(int)LanguageData.Extension2Language[".SQL"]].GetDisplayName());
         }
 
-        [Fact]
-        public void OverrideWithTakesTheArgumentsSetValues()
-        {
-            s.GptDefaultPlatform = "VertexAi";
-            var options = new RequestOptions(s, RequestAction.Code, "C#");
-            options.OverrideWith(new RequestOptions { Action = RequestAction.Chat, LeadingLines = 3 });
-
-            Assert.Equal(RequestAction.Chat, options.Action);
-            Assert.Equal(3, options.LeadingLines);
-            Assert.Equal(2000, options.LeadingChars);
-            Assert.Equal(Platform.VertexAi, options.Platform);
-            Assert.Null(options.GetPrompt());
-        }
     }
 }

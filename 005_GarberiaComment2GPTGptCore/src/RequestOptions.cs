@@ -26,18 +26,6 @@ namespace Garberia.Comment2GPT.GptCore
             Action = action;
             DisplayLanguage = displayLanguage;
             Platform = Enum.TryParse(settings.GptDefaultPlatform, out GptCore.Platform platform) ? platform : GptCore.Platform.OpenAI;
-
-            // Only these actions send the code around the caret as context.
-            if (action == RequestAction.EditorCustomPrompt || action == RequestAction.Code)
-            {
-                LeadingLines = 20;
-                LeadingChars = 2000;
-            }
-            if (action == RequestAction.Code)
-            {
-                TrailingLines = 10;
-                TrailingChars = 1000;
-            }
         }
 
         /// <summary>

@@ -56,7 +56,7 @@ namespace Mscc.GenerativeAI
             var texts = request.Contents.Select(c => c.Text).Where(t => !string.IsNullOrWhiteSpace(t)).ToList();
             if (texts.Count == 0)
             {
-                yield return new GenerateContentResponse { PromptFeedback = new PromptFeedback { BlockReason = "OTHER", BlockReasonMessage = "The request has no text" } };
+                yield return new GenerateContentResponse { PromptFeedback = new PromptFeedback { BlockReasonMessage = "The request has no text" } };
                 yield break;
             }
 
@@ -66,7 +66,8 @@ namespace Mscc.GenerativeAI
             for (var i = 0; i < words.Length; i += chunkSize)
             {
                 await Task.Yield();
-                cancellationToken.ThrowIfCancellationRequested();
+                if (cancellationToken.IsCancellationRequested)
+                    throw new TaskCanceledException();
                 var end = Math.Min(i + chunkSize, words.Length);
                 yield return new GenerateContentResponse { Text = string.Join(" ", words.Skip(i).Take(end - i)) + (end < words.Length ? " " : "") };
             }
@@ -127,7 +128,6 @@ namespace Mscc.GenerativeAI
 
     public class PromptFeedback
     {
-        public string BlockReason { get; set; }
         public string BlockReasonMessage { get; set; }
     }
 

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
+using OpenAI.ObjectModels;
 using OpenAI.ObjectModels.RequestModels;
 using OpenAI.ObjectModels.ResponseModels;
 
@@ -59,10 +60,11 @@ namespace OpenAI.Managers
             for (var i = 0; i < words.Length; i += chunkSize)
             {
                 await Task.Yield();
-                cancellationToken.ThrowIfCancellationRequested();
+                if (cancellationToken.IsCancellationRequested)
+                    throw new TaskCanceledException();
                 var end = Math.Min(i + chunkSize, words.Length);
                 var text = string.Join(" ", words.Skip(i).Take(end - i)) + (end < words.Length ? " " : "");
-                yield return new ChatCompletionCreateResponse { Choices = new List<ChatChoiceResponse> { new ChatChoiceResponse { Delta = ChatMessage.FromAssistant(text) } } };
+                yield return new ChatCompletionCreateResponse { Choices = new List<ChatChoiceResponse> { new ChatChoiceResponse { Delta = new ChatMessage(StaticValues.ChatMessageRoles.Assistant, text) } } };
             }
         }
     }
@@ -86,8 +88,8 @@ namespace OpenAI.ObjectModels.RequestModels
 {
     public class ChatMessage
     {
-        public string Role { get; set; }
-        public string Content { get; set; }
+        public string Role { get; }
+        public string Content { get; }
 
         public ChatMessage(string role, string content)
         {
@@ -97,7 +99,6 @@ namespace OpenAI.ObjectModels.RequestModels
 
         public static ChatMessage FromSystem(string content) => new ChatMessage(StaticValues.ChatMessageRoles.System, content);
         public static ChatMessage FromUser(string content) => new ChatMessage(StaticValues.ChatMessageRoles.User, content);
-        public static ChatMessage FromAssistant(string content) => new ChatMessage(StaticValues.ChatMessageRoles.Assistant, content);
     }
 
     public class ChatCompletionCreateRequest
