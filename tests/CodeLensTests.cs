@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -11,6 +13,7 @@ using Garberia.UnityCodeAssist.ProjectData;
 using Microsoft.VisualStudio.Language.CodeLens;
 using Microsoft.VisualStudio.Language.CodeLens.Remoting;
 using Microsoft.VisualStudio.Language.Intellisense;
+using Microsoft.VisualStudio.Text;
 using Xunit;
 
 namespace Garberia.Tests
@@ -55,7 +58,7 @@ namespace Garberia.Tests
         public async Task ProviderDetailsCarryTheDataPointIdAndTheFiveCommands()
         {
             var provider = new CodeLensDataPointProvider();
-            var context = new CodeLensDescriptorContext(null, new System.Collections.Generic.Dictionary<object, object>());
+            var context = new CodeLensDescriptorContext(null, new Dictionary<object, object>());
             Assert.True(await provider.CanCreateDataPointAsync(new CodeLensDescriptor { Kind = CodeElementKinds.Method }, context, default));
             Assert.False(await provider.CanCreateDataPointAsync(new CodeLensDescriptor { Kind = CodeElementKinds.Field }, context, default));
 
@@ -69,6 +72,29 @@ namespace Garberia.Tests
                 Assert.Equal(new Guid("ef179d55-a06e-40b0-acd9-f2b2abf3cbde"), c.CommandId.CommandSet);
                 Assert.Equal(new object[] { dataPoint.DataPointId.ToString() }, c.CommandArgs);
             });
+        }
+
+        [Fact]
+        public async Task DataPointsTellTheirSpanOverTheConnectionAndAreRefreshedThroughIt()
+        {
+            new PromptData().Save(new[] { new PromptListViewData("Explain", "Tell", "Explain it") });
+            _ = CodeLensConnectionHandler.AcceptCodeLensConnectionsAsync();
+            var properties = new Dictionary<object, object> { [PredefinedCodeLensDescriptorContextPropertyNames.VisualStudioProcessId] = Process.GetCurrentProcess().Id };
+            var descriptor = new CodeLensDescriptor { FilePath = "/src/Enemy.cs", Kind = CodeElementKinds.Method };
+            var dataPoint = (CodeLensDataPoint)await new CodeLensDataPointProvider().CreateDataPointAsync(descriptor, new CodeLensDescriptorContext(null, properties), default);
+            (string, int, int) SpanOnThePanel() => CodeLensConnectionHandler.GetDetailsData(dataPoint.DataPointId).MethodInstructions.Select(i => (i.Value.FilePath, i.Value.TextStart, i.Value.TextLength)).Single();
+
+            await dataPoint.GetDataAsync(new CodeLensDescriptorContext(new Span(200, 30), properties), default);
+            Assert.True(SpinWait.SpinUntil(() => SpanOnThePanel() == ("/src/Enemy.cs", 200, 30), 5000));
+
+            // The details wait until the panel has the moved span.
+            await dataPoint.GetDetailsAsync(new CodeLensDescriptorContext(new Span(240, 35), properties), default);
+            Assert.Equal(("/src/Enemy.cs", 240, 35), SpanOnThePanel());
+
+            var invalidated = new TaskCompletionSource<bool>();
+            dataPoint.InvalidatedAsync += (sender, e) => { invalidated.TrySetResult(true); return Task.CompletedTask; };
+            await CodeLensConnectionHandler.RefreshAllCodeLensDataPointsAsync();
+            Assert.Same(invalidated.Task, await Task.WhenAny(invalidated.Task, Task.Delay(5000)));
         }
     }
 }

@@ -38,8 +38,10 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS
                 await stream.WaitForConnectionAsync();
 
                 var handler = new CodeLensConnectionHandler();
-                handler.rpc = JsonRpc.Attach(stream, handler);
+                // Set before listening starts, so the first RegisterDataPoint keeps the connection.
+                handler.rpc = new JsonRpc(stream, stream, handler);
                 handler.rpc.Disconnected += (sender, e) => handler.OnDisconnected();
+                handler.rpc.StartListening();
             }
         }
 

@@ -15,6 +15,7 @@ namespace Garberia.CodeLens2Gpt.Vsix
     /// </summary>
     [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
     [Guid(PackageGuidString)]
+    [ProvideBindingPath]
     [ProvideMenuResource("Menus.ctmenu", 1)]
     [ProvideToolWindow(typeof(EditPromptsWindow))]
     [ProvideOptionPage(typeof(GeneralOptionsPage), "CodeLens2GPT", "General", 0, 0, true)]

@@ -76,7 +76,10 @@ namespace Garberia.CodeLens2Gpt.CodeLensProvider
         {
             var stream = new NamedPipeClientStream(".", CodeLensConnection.GetPipeName(visualStudioProcessId), PipeDirection.InOut, PipeOptions.Asynchronous);
             await stream.ConnectAsync(token);
-            rpc = JsonRpc.Attach(stream, this);
+            // InvalidatedAsync is for Visual Studio's CodeLens host, not a notification on the pipe.
+            rpc = new JsonRpc(stream);
+            rpc.AddLocalRpcTarget(this, new JsonRpcTargetOptions { NotifyClientOfEvents = false });
+            rpc.StartListening();
         }
 
         /// <summary>
@@ -95,8 +98,15 @@ namespace Garberia.CodeLens2Gpt.CodeLensProvider
             };
         }
 
-        public Task<CodeLensDetailsDescriptor> GetDetailsAsync(CodeLensDescriptorContext descriptorContext, CancellationToken token)
+        /// <summary>
+        /// The span is told again, and its reply awaited, so the panel these details open finds it.
+        /// </summary>
+        public async Task<CodeLensDetailsDescriptor> GetDetailsAsync(CodeLensDescriptorContext descriptorContext, CancellationToken token)
         {
+            var span = descriptorContext.ApplicableSpan;
+            if (rpc != null && span.HasValue)
+                await rpc.InvokeWithCancellationAsync(CodeLensConnection.RegisterDataPoint, new object[] { DataPointId, Descriptor.FilePath, span.Value.Start, span.Value.Length }, token);
+
             var details = new CodeLensDetailsDescriptor
             {
                 Headers = new List<CodeLensDetailHeaderDescriptor>(),
@@ -111,7 +121,7 @@ namespace Garberia.CodeLens2Gpt.CodeLensProvider
                     PaneCommand("Try UCA", CommandTryUCA),
                 },
             };
-            return Task.FromResult(details);
+            return details;
         }
 
         /// <summary>
