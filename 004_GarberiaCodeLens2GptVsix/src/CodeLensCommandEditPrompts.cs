@@ -142,7 +142,7 @@ namespace Garberia.CodeLens2Gpt.Vsix
                     // Get the instance number 0 of this tool window.
                     // This window is single instance so this instance is actually the only one.
                     // The last flag is set to true so that if the tool window does not exists it will be created.
-                    using ToolWindowPane window = await package.ShowToolWindowAsync(typeof(EditPromptsWindow), 0, true, package.DisposalToken);
+                    ToolWindowPane window = await package.ShowToolWindowAsync(typeof(EditPromptsWindow), 0, true, package.DisposalToken);
                     // A missing pane or frame means the window could not be created; it is logged
                     // and nothing is refreshed.
                     if (window is null || window.Frame is null)

@@ -98,20 +98,27 @@ namespace Garberia.CodeLens2Gpt.Vsix
         /// <param name="e">The event args.</param>
         private void Execute(object sender, EventArgs e)
         {
-            // This catch only covers starting RunAsync; an exception inside the unawaited lambda,
-            // such as the one below, stays in the returned task and is not logged here.
+            // This catch only covers starting RunAsync; RunAsync is not awaited, so an exception
+            // inside the lambda, such as the one below, is logged by the lambda's own catch.
             try
             {
                 package.JoinableTaskFactory.RunAsync(async () =>
                 {
-                    // Get the instance number 0 of this tool window.
-                    // This window is single instance so this instance is actually the only one.
-                    // The last flag is set to true so that if the tool window does not exists it will be created.
-                    ToolWindowPane window = await package.ShowToolWindowAsync(typeof(EditPromptsWindow), 0, true, package.DisposalToken);
-                    // A null pane and a pane without a frame are both treated as failure to create
-                    // the window.
-                    if (window?.Frame == null)
-                        throw new NotSupportedException("Cannot create tool window");
+                    try
+                    {
+                        // Get the instance number 0 of this tool window.
+                        // This window is single instance so this instance is actually the only one.
+                        // The last flag is set to true so that if the tool window does not exists it will be created.
+                        ToolWindowPane window = await package.ShowToolWindowAsync(typeof(EditPromptsWindow), 0, true, package.DisposalToken);
+                        // A null pane and a pane without a frame are both treated as failure to create
+                        // the window.
+                        if (window?.Frame == null)
+                            throw new NotSupportedException("Cannot create tool window");
+                    }
+                    catch (Exception ex)
+                    {
+                        Serilog.Log.Error(ex, "Unhandled exception at {Scope}.{Location}", nameof(EditPromptsWindowCommand), nameof(Execute));
+                    }
                 });
             }
             catch (Exception ex)

@@ -148,8 +148,8 @@ namespace Garberia.CodeLens2Gpt.Vsix
             // ratelimit errors
             {
                 // Events 1 to 9 are sent, then only every hundredth (100, 200, ...).
-                ErrorCounter++;
-                if (ErrorCounter >= 10 && ErrorCounter % 100 != 0)
+                var errorCount = System.Threading.Interlocked.Increment(ref ErrorCounter);
+                if (errorCount >= 10 && errorCount % 100 != 0)
                     return null;
             }
 

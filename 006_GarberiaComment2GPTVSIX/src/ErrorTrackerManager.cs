@@ -109,11 +109,11 @@ namespace Garberia.Comment2GPT.VSIX
 
 
             // ignore events after 10 to not to spam
-            ErrorCounter++;
+            var errorCount = System.Threading.Interlocked.Increment(ref ErrorCounter);
 
             // allow 10 report but don't go crazy after
-            if (ErrorCounter >= 10)
-                if (ErrorCounter % 100 != 0)
+            if (errorCount >= 10)
+                if (errorCount % 100 != 0)
                     return null;
 
             // Only events that passed the filters are counted: counts 1 to 9 are sent, 10 to 99
