@@ -103,6 +103,7 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
                 // Only the data point entry is removed; the _dictTW entry is cleared by
                 // GenerateCode's finally block.
                 _dict.Remove(_dataPointId);
+                _textView.LayoutChanged -= _textView_LayoutChanged;
             }
             catch (Exception e)
             {
@@ -210,10 +211,10 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
                 if (DataContext is DetailsData datData)
                 {
                     var instruction = datData.MethodInstructions?.FirstOrDefault();
-                    // Copies only when the span ends strictly before the end of the snapshot, so a
-                    // method that ends exactly at the end of the file is not copied.
+                    // Copies only when the span lies within the snapshot; a method that ends
+                    // exactly at the end of the file is copied too.
                     if (instruction != null && instruction.Value.TextLength > 0 &&
-                        instruction.Value.TextStart + instruction.Value.TextLength < _textView.TextBuffer.CurrentSnapshot.Length)
+                        instruction.Value.TextStart + instruction.Value.TextLength <= _textView.TextBuffer.CurrentSnapshot.Length)
                     {
                         text = _textView.TextBuffer.CurrentSnapshot.GetText(instruction.Value.TextStart, instruction.Value.TextLength);
                     }
@@ -457,7 +458,7 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
 
                         await GenerateCodeAuxAsync(instr, cancellation.Token);
                     }
-                    catch (TaskCanceledException e)
+                    catch (OperationCanceledException e)
                     {
                         Serilog.Log.Debug("Exception {@Exception} caught at {Location}", e, nameof(GenerateCode));
                     }
@@ -499,10 +500,12 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
                 finally
                 {
                     // Always hides progress, raises the end event and drops this view's cancel
-                    // route, whether the request finished, failed or was cancelled.
+                    // route if it still leads to this panel, whether the request finished, failed
+                    // or was cancelled.
                     OnCodeGenerationEnd();
                     VSCommonEvents.CodeGenerationEnd();
-                    _dictTW.Remove(_textView);
+                    if (_dictTW.TryGetValue(_textView, out var weakRef) && weakRef.TryGetTarget(out var target) && target == this)
+                        _dictTW.Remove(_textView);
                 }
             }, VsTaskRunContext.UIThreadBackgroundPriority)
            .FileAndForget("vs/CodeLens2GPT/GetResponse");
@@ -546,9 +549,8 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
 
             var leadingWsWithComment = leadingWs + commentString;
 
-            // The last argument is the leading comment; it is empty here, so the first printed
-            // line gets no comment marker.
-            formattingParams = new FormattingParams(leadingWs, leadingWsWithComment, lineBreak, String.Empty);
+            // The last argument is the leading comment, the marker the first printed line gets.
+            formattingParams = new FormattingParams(leadingWs, leadingWsWithComment, lineBreak, commentString);
             return true;
         }
 
@@ -581,8 +583,7 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
             var caretPosition = new SnapshotPoint(_textView.TextSnapshot, instr.TextStart);
 
             var beginningLineNumber = _textView.TextSnapshot.GetLineNumberFromPosition(instr.TextStart);
-            // Line of the end offset, used to read trailing text and the chat history above the
-            // method.
+            // Line of the end offset, used to read trailing text.
             var endingLineNumber = _textView.TextSnapshot.GetLineNumberFromPosition(instr.TextStart + instr.TextLength);
 
             var cursorLine = _textView.TextSnapshot.GetLineFromLineNumber(beginningLineNumber);
@@ -593,7 +594,7 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
             var leadingWs = GetLeadingWhitespace(cursorLine.GetText());
             var leadingWsWithComment = leadingWs + commentString; // same with editor custom prompt
             // Same formatting GetPrintLineArgs builds for error messages.
-            var formattingParams = new FormattingParams(leadingWs, leadingWsWithComment, lineBreak, String.Empty);
+            var formattingParams = new FormattingParams(leadingWs, leadingWsWithComment, lineBreak, commentString);
 
             string[] promptSequence = null;
             var action = instr.Kind switch
@@ -616,7 +617,7 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
 
             var inputText = GetInputText(options, formattingParams, instr);
 
-            var leadingConversation = GetLeadingConversation(language, options, caretPosition, endingLineNumber, formattingParams);
+            var leadingConversation = GetLeadingConversation(language, options, caretPosition, beginningLineNumber, formattingParams);
             // Edit sends the prompt as a sequence of words split on single spaces; Tell appends
             // the method text and then the prompt as two user messages after any history.
             if (baseOptions.Action == RequestAction.CustomPrompt)
@@ -836,11 +837,11 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
         }
 
         /// <summary>
-        /// Walks upward from the line above endingLineNumber, rebuilding chat history from comment
+        /// Walks upward from the line above beginningLineNumber, rebuilding chat history from comment
         /// lines; lines with the extra "\t\t" after the comment marker become System messages,
         /// other command comments become User messages.
         /// </summary>
-        private IList<ChatMessage>? GetLeadingConversation(Language language, RequestOptions options, SnapshotPoint caretPosition, int endingLineNumber, FormattingParams formattingParams)
+        private IList<ChatMessage>? GetLeadingConversation(Language language, RequestOptions options, SnapshotPoint caretPosition, int beginningLineNumber, FormattingParams formattingParams)
         {
             if (options.Action != RequestAction.Chat)
                 return null;
@@ -855,9 +856,8 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
 
             var systemComment = formattingParams.LeadingWhitespaceAndComment;
 
-            // Starting from the ending line, not the beginning line, so the scan begins inside the
-            // method's own range.
-            var startingLineNumber = endingLineNumber;
+            // Starting from the method's first line, so the scan begins with the line above it.
+            var startingLineNumber = beginningLineNumber;
 
             while (true)
             {
