@@ -402,10 +402,12 @@ namespace Garberia.Comment2GPT.GptCore
             [EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
             // The whole conversation is sent as one stateless request. Each entry keeps only its
-            // text and mapped role.
+            // text and mapped role; system entries go together as the system instruction.
+            var systemTexts = _history.Where(x => x.Role == "system").Select(x => x.Text).ToList();
             var request = new GenerateContentRequest
             {
-                Contents = _history.Select(x => new Content(x.Text) { Role = x.Role }).ToList(),
+                Contents = _history.Where(x => x.Role != "system").Select(x => new Content(x.Text) { Role = x.Role }).ToList(),
+                SystemInstruction = systemTexts.Count > 0 ? new Content(string.Join("\n", systemTexts)) : null,
                 GenerationConfig = generationConfig,
                 SafetySettings = safetySettings,
                 Tools = tools,
@@ -448,7 +450,7 @@ namespace Garberia.Comment2GPT.GptCore
             }
             else if (string.Compare(message.Role, StaticValues.ChatMessageRoles.System, ignoreCase: true) == 0)
             {
-                role = "model";  // Assuming system messages are from the model
+                role = "system";  // Sent as the system instruction, not as a turn
             }
             else if (string.Compare(message.Role, StaticValues.ChatMessageRoles.Assistant, ignoreCase: true) == 0)
             {

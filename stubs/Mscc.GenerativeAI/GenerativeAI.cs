@@ -53,7 +53,7 @@ namespace Mscc.GenerativeAI
             if (string.IsNullOrEmpty(ApiKey) && string.IsNullOrEmpty(AccessToken))
                 throw new InvalidOperationException("API key or access token is required");
 
-            var texts = request.Contents.Select(c => c.Text).Where(t => !string.IsNullOrWhiteSpace(t)).ToList();
+            var texts = new[] { request.SystemInstruction?.Text }.Concat(request.Contents.Select(c => c.Text)).Where(t => !string.IsNullOrWhiteSpace(t)).ToList();
             if (texts.Count == 0)
             {
                 yield return new GenerateContentResponse { PromptFeedback = new PromptFeedback { BlockReasonMessage = "The request has no text" } };
@@ -112,6 +112,7 @@ namespace Mscc.GenerativeAI
     public class GenerateContentRequest
     {
         public List<Content> Contents { get; set; } = new List<Content>();
+        public Content SystemInstruction { get; set; }
         public GenerationConfig GenerationConfig { get; set; }
         public List<SafetySetting> SafetySettings { get; set; }
         public List<Tool> Tools { get; set; }
