@@ -12,6 +12,6 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
         /// command to that panel; weak references let a closed panel be collected even if Dispose
         /// never ran.
         /// </summary>
-        private static readonly Dictionary<Guid, WeakReference<CodeLensDetailsControl>> _dict = new Dictionary<Guid, WeakReference<CodeLensDetailsControl>>();
+        private static readonly Dictionary<Guid, WeakReference<CodeLensDetailsControl>> _panelsByDataPoint = new Dictionary<Guid, WeakReference<CodeLensDetailsControl>>();
     }
 }

@@ -39,7 +39,7 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
         /// Maps a text view to the panel whose request is writing into it, so OnCancelRequest can
         /// reach that panel; set when generation starts and removed in its finally block.
         /// </summary>
-        private static readonly Dictionary<ITextView, WeakReference<CodeLensDetailsControl>> _dictTW = new Dictionary<ITextView, WeakReference<CodeLensDetailsControl>>();
+        private static readonly Dictionary<ITextView, WeakReference<CodeLensDetailsControl>> _panelsByTextView = new Dictionary<ITextView, WeakReference<CodeLensDetailsControl>>();
 
         /// <summary>
         /// Starts as default(State), which is List, matching the prompt list shown by the
@@ -58,7 +58,7 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
             _dataPointId = details.DataPointId;
             DataContext = CodeLensConnectionHandler.GetDetailsData(_dataPointId);
 
-            _dict[_dataPointId] = new WeakReference<CodeLensDetailsControl>(this);
+            _panelsByDataPoint[_dataPointId] = new WeakReference<CodeLensDetailsControl>(this);
 
             DisplayPromptList(false);
 
@@ -100,9 +100,9 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
         {
             try
             {
-                // Only the data point entry is removed; the _dictTW entry is cleared by
+                // Only the data point entry is removed; the _panelsByTextView entry is cleared by
                 // GenerateCode's finally block.
-                _dict.Remove(_dataPointId);
+                _panelsByDataPoint.Remove(_dataPointId);
                 _textView.LayoutChanged -= _textView_LayoutChanged;
             }
             catch (Exception e)
@@ -115,15 +115,14 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
         {
             // Reads the field once so Cancel and the null check act on the same instance even if
             // GenerateCode replaces it meanwhile.
-            var tmp = _lastCancellation;
-            if (tmp != null)
+            var lastCancellation = _lastCancellation;
+            if (lastCancellation != null)
             {
-                tmp.Cancel();
+                lastCancellation.Cancel();
                 lock (_lastCancellationLock)
                 {
                     _lastCancellation = null;
                 }
-                tmp = null;
                 Log.Information("Cancelled last operation");
             }
 
@@ -134,7 +133,7 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
 
         public static void OnCancelRequest(ITextView textView)
         {
-            if (_dictTW.TryGetValue(textView, out var weakRef))
+            if (_panelsByTextView.TryGetValue(textView, out var weakRef))
             {
                 if (weakRef.TryGetTarget(out var target))
                 {
@@ -145,7 +144,7 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
 
         public static void OnCommandExecute(Guid dataPointId, CodeLensCommandTypes commandType)
         {
-            if (_dict.TryGetValue(dataPointId, out var weakRef))
+            if (_panelsByDataPoint.TryGetValue(dataPointId, out var weakRef))
             {
                 if (weakRef.TryGetTarget(out var target))
                 {
@@ -208,9 +207,9 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
                     Log.Error("Invalid state {State} at {Location}", CurState, nameof(CommandCopyMessage));
                 }
 
-                if (DataContext is DetailsData datData)
+                if (DataContext is DetailsData detailsData)
                 {
-                    var instruction = datData.MethodInstructions?.FirstOrDefault();
+                    var instruction = detailsData.MethodInstructions?.FirstOrDefault();
                     // Copies only when the span lies within the snapshot; a method that ends
                     // exactly at the end of the file is copied too.
                     if (instruction != null && instruction.Value.TextLength > 0 &&
@@ -245,7 +244,7 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
             {
                 if (sender is Control control && control.DataContext is InstructionData instr)
                 {
-                    GoToDocumentation(instr);
+                    RunInstruction(instr);
                     args.Handled = true;
                 }
             }
@@ -255,7 +254,7 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
             }
         }
 
-        private void GoToDocumentation(InstructionData instr)
+        private void RunInstruction(InstructionData instr)
         {
             Log.Information("Prompt {Prompt} is chosen", instr.Label);
             AnalyticsCodeLens2Gpt.AddDesignEvent("PromptTitle:" + instr.Label);
@@ -284,7 +283,7 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
                 }
                 else
                 {
-                    Log.Error("Invalid state {State} at {Location}", CurState, nameof(GoToDocumentation));
+                    Log.Error("Invalid state {State} at {Location}", CurState, nameof(RunInstruction));
                 }
             }
 
@@ -366,20 +365,15 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
             var startPosition = caretPosition.Position;
             var totalLength = 0;
 
-            var startingLineNumber = caretPosition.Snapshot.GetLineFromPosition(caretPosition.Position);
-
             bool isFirstLine = true;
 
-            string line;
             while (true)
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                var s = await sr.ReadLineAsync();
-                if (s == null)
+                var line = await sr.ReadLineAsync();
+                if (line == null)
                     break;
-
-                line = s;
 
                 // Empty lines are skipped, so blank lines in the message never reach the buffer.
                 if (string.IsNullOrEmpty(line))
@@ -447,14 +441,14 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
                             VSCommonEvents.CodeGenerationBegin();
                         }
 
-                        if (_dictTW.ContainsKey(_textView))
+                        if (_panelsByTextView.ContainsKey(_textView))
                         {
                             Serilog.Log.Warning("{Dict} already has key for {Key} at {Location}",
-                                nameof(_dictTW), _textView.ToString(), nameof(GenerateCode));
+                                nameof(_panelsByTextView), _textView.ToString(), nameof(GenerateCode));
                         }
                         // Overwrites an existing entry, so cancel from this view reaches only the
                         // most recent panel.
-                        _dictTW[_textView] = new WeakReference<CodeLensDetailsControl>(this);
+                        _panelsByTextView[_textView] = new WeakReference<CodeLensDetailsControl>(this);
 
                         await GenerateCodeAuxAsync(instr, cancellation.Token);
                     }
@@ -480,20 +474,20 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
 
                         // The key message is written only for file types with a known comment
                         // style; otherwise nothing is shown.
-                        if (GetPrintLineArgs(_textView, instr, out SnapshotPoint cp_1, out FormattingParams fp_1))
+                        if (GetPrintLineArgs(_textView, instr, out SnapshotPoint caretPosition, out FormattingParams formattingParams))
                         {
-                            await PrintMessageAsync(cp_1, apiKeyNullMessage, fp_1, cancellation.Token);
+                            await PrintMessageAsync(caretPosition, apiKeyNullMessage, formattingParams, cancellation.Token);
                         }
                     }
                     catch (Exception e)
                     {
                         Serilog.Log.Error(e, "Exception at {Location}", nameof(GenerateCode));
 
-                        if (GetPrintLineArgs(_textView, instr, out SnapshotPoint cp_2, out FormattingParams fp_2))
+                        if (GetPrintLineArgs(_textView, instr, out SnapshotPoint caretPosition, out FormattingParams formattingParams))
                         {
                             // The full exception text is printed into the panel or the source as a
                             // comment.
-                            await PrintMessageAsync(cp_2, e.ToString(), fp_2, cancellation.Token);
+                            await PrintMessageAsync(caretPosition, e.ToString(), formattingParams, cancellation.Token);
                         }
                     }
                 }
@@ -504,8 +498,8 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
                     // or was cancelled.
                     OnCodeGenerationEnd();
                     VSCommonEvents.CodeGenerationEnd();
-                    if (_dictTW.TryGetValue(_textView, out var weakRef) && weakRef.TryGetTarget(out var target) && target == this)
-                        _dictTW.Remove(_textView);
+                    if (_panelsByTextView.TryGetValue(_textView, out var weakRef) && weakRef.TryGetTarget(out var target) && target == this)
+                        _panelsByTextView.Remove(_textView);
                 }
             }, VsTaskRunContext.UIThreadBackgroundPriority)
            .FileAndForget("vs/CodeLens2GPT/GetResponse");
@@ -558,7 +552,7 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            await System.Threading.Tasks.Task.Yield();
+            await Task.Yield();
 
             var extension = Path.GetExtension(instr.FilePath);
             if (extension == null || string.IsNullOrEmpty(extension))
@@ -688,8 +682,6 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
 
             await foreach (var (chunkResult, chunkResultWithError) in lines)
             {
-                string chunkResultReplaced;
-
                 // Display error text, exclusive to result text
                 if (chunkResultWithError != null && !string.IsNullOrEmpty(chunkResultWithError))
                 {
@@ -699,16 +691,15 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
                 }
                 else if (chunkResult != null && !string.IsNullOrEmpty(chunkResult))
                 {
-                    chunkResultReplaced = chunkResult;
                     if (cancellationToken.IsCancellationRequested)
                         break;
                     Log.Debug("Stream chunk recieved: {Chunk}", chunkResult);
 
-                    totalResponse?.Append(chunkResultReplaced);
+                    totalResponse?.Append(chunkResult);
                     // Every line break in the chunk is followed by the method's indentation, so
                     // new lines line up with the method; e.g. "a\nb" with four spaces becomes "a"
                     // + line break + "    b".
-                    var chunkWithLeadingWhitespace = Regex.Replace(chunkResultReplaced, @"(\r\n|\r|\n)", formattingParams.LineBreak + formattingParams.LeadingWhitespace);
+                    var chunkWithLeadingWhitespace = Regex.Replace(chunkResult, @"(\r\n|\r|\n)", formattingParams.LineBreak + formattingParams.LeadingWhitespace);
                     totalResponseWithLeadingWhitespace?.Append(chunkWithLeadingWhitespace);
 
                     // modify text on main thread
@@ -724,11 +715,11 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
                             {
                                 if (isFirstChunk)
                                 {
-                                    TextBlockResponse.Text = chunkResultReplaced;
+                                    TextBlockResponse.Text = chunkResult;
                                 }
                                 else
                                 {
-                                    TextBlockResponse.Text += chunkResultReplaced;
+                                    TextBlockResponse.Text += chunkResult;
                                 }
                             }
                             else if (replaceWholeTextOfFile)
@@ -743,8 +734,7 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
                                 // Finds the longest prefix of the answer that matches the
                                 // original, and a cursor into the original where the unmatched
                                 // rest begins.
-                                var intersection = Utilities.GetIntersectionOfTexts(initialText, totalResponseWithLeadingWhitespace.ToString());
-                                (string pre, int cursor) = intersection;
+                                var (pre, cursor) = Utilities.GetIntersectionOfTexts(initialText, totalResponseWithLeadingWhitespace.ToString());
 
                                 if (cursor < 0)
                                 {
@@ -756,19 +746,19 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
                                 var post = initialText.Substring(cursor);
                                 // The answer so far, a break, then the untouched rest of the
                                 // original, so the method stays whole while streaming.
-                                var scheduledReplaceLength = pre + formattingParams.LineBreak + post;
+                                var scheduledReplaceText = pre + formattingParams.LineBreak + post;
 
-                                var snapshot = _textView.TextBuffer.Replace(new Span(instr.TextStart, lastReplaceLength), scheduledReplaceLength);
+                                var snapshot = _textView.TextBuffer.Replace(new Span(instr.TextStart, lastReplaceLength), scheduledReplaceText);
                                 _textView.Selection.Select(new SnapshotSpan(snapshot, instr.TextStart, pre.Length), false);
 
-                                lastReplaceLength = scheduledReplaceLength.Length;
+                                lastReplaceLength = scheduledReplaceText.Length;
                             }
                             else
                             {
                                 // Plain insertion mode: chunks are appended after previous output
                                 // at the method start.
-                                var snapshot = _textView.TextBuffer.Insert(initialPosition + totalLength, chunkResultReplaced);
-                                totalLength += chunkResultReplaced.Length;
+                                var snapshot = _textView.TextBuffer.Insert(initialPosition + totalLength, chunkResult);
+                                totalLength += chunkResult.Length;
 
                                 // After the first chunk a line break is inserted after it but not
                                 // counted in totalLength, so later chunks go before that break,
@@ -781,7 +771,7 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
                                 _textView.Selection.Select(new SnapshotSpan(snapshot, initialPosition, totalLength), false);
                             }
 
-                            await System.Threading.Tasks.Task.Yield();
+                            await Task.Yield();
                         }
                         catch (Exception e)
                         {
@@ -808,12 +798,12 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
                     return;
                 }
 
-                var scheduledReplaceLength = totalResponseWithLeadingWhitespace.ToString();
+                var scheduledReplaceText = totalResponseWithLeadingWhitespace.ToString();
 
-                var snapshot = _textView.TextBuffer.Replace(new Span(instr.TextStart, lastReplaceLength), scheduledReplaceLength);
-                _textView.Selection.Select(new SnapshotSpan(snapshot, instr.TextStart, scheduledReplaceLength.Length), false);
+                var snapshot = _textView.TextBuffer.Replace(new Span(instr.TextStart, lastReplaceLength), scheduledReplaceText);
+                _textView.Selection.Select(new SnapshotSpan(snapshot, instr.TextStart, scheduledReplaceText.Length), false);
 
-                lastReplaceLength = scheduledReplaceLength.Length;
+                lastReplaceLength = scheduledReplaceText.Length;
             }
         }
 
@@ -910,7 +900,6 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
                     if (chatQuery == null)
                         return result;
 
-                    var query = chatQuery;
                     if (lastRole != OpenAI.ObjectModels.StaticValues.ChatMessageRoles.User)
                     {
                         if (lastRole != null && sb.Length > 0)
@@ -923,7 +912,7 @@ namespace Garberia.CodeLens2Gpt.CodeLensVS.UI
                         sb.Clear();
                     }
 
-                    sb.Insert(0, query);
+                    sb.Insert(0, chatQuery);
                 }
                 else
                 {
