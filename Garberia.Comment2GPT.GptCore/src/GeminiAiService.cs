@@ -11,7 +11,6 @@ using OpenAI.ObjectModels.RequestModels;
 using ChatMessage = OpenAI.ObjectModels.RequestModels.ChatMessage;
 using System.Diagnostics.CodeAnalysis;
 using Mscc.GenerativeAI;
-using ResponseContent = OpenAI.ObjectModels.ResponseModels.Content;
 using CustomTool = Mscc.GenerativeAI.Tool;
 
 namespace Garberia.Comment2GPT.GptCore
@@ -200,7 +199,6 @@ namespace Garberia.Comment2GPT.GptCore
             }
             else
             {
-                prompt = string.Empty;
                 // A custom prompt replaces PromptPrefix entirely. An empty array therefore adds no
                 // prefix lines at all.
                 foreach (var cp in customPrompt)
@@ -267,15 +265,15 @@ namespace Garberia.Comment2GPT.GptCore
             if (requestParams.ChatMessages == null)
                 throw new ArgumentNullException(nameof(requestParams.ChatMessages));
 
-            IList<ChatMessage> _chatMessages = requestParams.ChatMessages;
+            IList<ChatMessage> chatMessages = requestParams.ChatMessages;
 
             // Message order is leading messages, then the request's messages, then trailing
             // messages.
             if (requestParams.LeadingChatMessages != null)
-                _chatMessages = requestParams.LeadingChatMessages.Concat(_chatMessages).ToList();
+                chatMessages = requestParams.LeadingChatMessages.Concat(chatMessages).ToList();
 
             if (requestParams.TrailingChatMessages != null)
-                _chatMessages = _chatMessages.Concat(requestParams.TrailingChatMessages).ToList();
+                chatMessages = chatMessages.Concat(requestParams.TrailingChatMessages).ToList();
 
             var generationConfig = new GenerationConfig
             {
@@ -287,16 +285,16 @@ namespace Garberia.Comment2GPT.GptCore
             if (requestParams.StopSequence?.Any() == true)
                 generationConfig.StopSequences = requestParams.StopSequence.ToList();
 
-            List<ContentResponse>? _history = null;
+            List<ContentResponse>? history = null;
             // If nothing is left after merging, the stream yields nothing and no request is sent.
-            if (_chatMessages != null && _chatMessages.Count > 0)
+            if (chatMessages != null && chatMessages.Count > 0)
             {
-                _history = ConvertChatMessages(_chatMessages);
+                history = ConvertChatMessages(chatMessages);
             }
             else {
                 yield break; // no request
             }
-            await foreach (var gcr in ChatSession_SendMessageStream(_history, generationConfig, cancellationToken: cancellationToken))
+            await foreach (var gcr in ChatSession_SendMessageStream(history, generationConfig, cancellationToken: cancellationToken))
             {
                 if (cancellationToken.IsCancellationRequested)
                     throw new TaskCanceledException();
@@ -333,21 +331,21 @@ namespace Garberia.Comment2GPT.GptCore
             // Example: prefix "Rewrite", prompt "add logging" and a null suffix give "Rewrite add
             // logging " with a trailing space. Null parts become empty strings, and their
             // separating spaces stay.
-            var fixedChatMessages = $"{requestParams.InstructionPrefix} {requestParams.Prompt} {requestParams.InstructionSuffix}";
-            List<ChatMessage> _chatMessages;
+            var instructionText = $"{requestParams.InstructionPrefix} {requestParams.Prompt} {requestParams.InstructionSuffix}";
+            List<ChatMessage> chatMessages;
             var instructionMessage = requestParams.InstructionMessage;
             // Message order: the optional system instruction, then the code to edit, then the
             // instruction text.
             if (instructionMessage != null)
-                _chatMessages = [
+                chatMessages = [
                     ChatMessage.FromSystem(instructionMessage),
                     ChatMessage.FromUser(requestParams.Input),
-                    ChatMessage.FromUser(fixedChatMessages)
+                    ChatMessage.FromUser(instructionText)
                 ];
             else
-                _chatMessages = [
+                chatMessages = [
                     ChatMessage.FromUser(requestParams.Input),
-                    ChatMessage.FromUser(fixedChatMessages)
+                    ChatMessage.FromUser(instructionText)
                 ];
 
             var generationConfig = new GenerationConfig
@@ -360,16 +358,16 @@ namespace Garberia.Comment2GPT.GptCore
             if (requestParams.StopSequence?.Any() == true)
                 generationConfig.StopSequences = requestParams.StopSequence.ToList();
 
-            List<ContentResponse>? _history = null;
-            if (_chatMessages != null && _chatMessages.Count > 0)
+            List<ContentResponse>? history = null;
+            if (chatMessages != null && chatMessages.Count > 0)
             {
-                _history = ConvertChatMessages(_chatMessages);
+                history = ConvertChatMessages(chatMessages);
             }
             else {
                 yield break; // no request
             }
 
-            await foreach (var gcr in ChatSession_SendMessageStream(_history, generationConfig, cancellationToken: cancellationToken))
+            await foreach (var gcr in ChatSession_SendMessageStream(history, generationConfig, cancellationToken: cancellationToken))
             {
                 if (cancellationToken.IsCancellationRequested)
                     throw new TaskCanceledException();
@@ -394,7 +392,7 @@ namespace Garberia.Comment2GPT.GptCore
         }
 
         public async IAsyncEnumerable<GenerateContentResponse> ChatSession_SendMessageStream(
-            List<ContentResponse> _history,
+            List<ContentResponse> history,
             GenerationConfig? generationConfig = null,
             List<SafetySetting>? safetySettings = null,
             List<CustomTool>? tools = null,
@@ -403,10 +401,10 @@ namespace Garberia.Comment2GPT.GptCore
         {
             // The whole conversation is sent as one stateless request. Each entry keeps only its
             // text and mapped role; system entries go together as the system instruction.
-            var systemTexts = _history.Where(x => x.Role == "system").Select(x => x.Text).ToList();
+            var systemTexts = history.Where(x => x.Role == "system").Select(x => x.Text).ToList();
             var request = new GenerateContentRequest
             {
-                Contents = _history.Where(x => x.Role != "system").Select(x => new Content(x.Text) { Role = x.Role }).ToList(),
+                Contents = history.Where(x => x.Role != "system").Select(x => new Content(x.Text) { Role = x.Role }).ToList(),
                 SystemInstruction = systemTexts.Count > 0 ? new Content(string.Join("\n", systemTexts)) : null,
                 GenerationConfig = generationConfig,
                 SafetySettings = safetySettings,

@@ -114,11 +114,6 @@ namespace OpenAI.ObjectModels.RequestModels
 
 namespace OpenAI.ObjectModels.ResponseModels
 {
-    /// <summary>
-    /// Only named by an alias in the services.
-    /// </summary>
-    public class Content { }
-
     public class Error
     {
         public string Message { get; set; }
