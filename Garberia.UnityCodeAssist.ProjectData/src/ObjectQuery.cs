@@ -77,8 +77,7 @@ namespace Garberia.UnityCodeAssist.ProjectData
         public (string, string, string)[] GetComponents(string component)
         {
             if (string.IsNullOrEmpty(component)) { throw new ArgumentNullException(nameof(component)); }
-            if (componentReferences.TryGetValue(component, out GameObject go)) { }
-            else { return null; }
+            if (!componentReferences.TryGetValue(component, out GameObject go)) { return null; }
 
             var dat = new List<(string, string, string)>();
             GetComponentsOfGameObject(dat, go);
@@ -91,8 +90,7 @@ namespace Garberia.UnityCodeAssist.ProjectData
         public (string, string, string)[] GetComponentsAndChildren(string component)
         {
             if (string.IsNullOrEmpty(component)) { throw new ArgumentNullException(nameof(component)); }
-            if (componentReferences.TryGetValue(component, out GameObject go)) { }
-            else { return null; }
+            if (!componentReferences.TryGetValue(component, out GameObject go)) { return null; }
 
             var dat = new List<(string, string, string)>();
             GetComponentsOfGameObject(dat, go);
@@ -111,8 +109,7 @@ namespace Garberia.UnityCodeAssist.ProjectData
         public (string, string, string)[] GetComponentsAndParent(string component)
         {
             if (string.IsNullOrEmpty(component)) { throw new ArgumentNullException(nameof(component)); }
-            if (componentReferences.TryGetValue(component, out GameObject go)) { }
-            else { return null; }
+            if (!componentReferences.TryGetValue(component, out GameObject go)) { return null; }
 
             var dat = new List<(string, string, string)>();
             GetComponentsOfGameObject(dat, go);
@@ -135,13 +132,13 @@ namespace Garberia.UnityCodeAssist.ProjectData
         /// </summary>
         private static void GetComponentsOfGameObject(List<(string, string, string)> dat, GameObject go)
         {
-            var goName = go.Components;
-            for (var i = 0; i < goName.Length; i++)
+            var components = go.Components;
+            for (var i = 0; i < components.Length; i++)
             {
-                var goComponent = goName[i];
+                var goComponent = components[i];
 
                 var index = dat.FindIndex(d => d.Item1 == goComponent);
-                var curDisplay = (goComponent);
+                var curDisplay = goComponent;
                 var itemT1 = go.Name;
                 var itemT2 = string.Empty;
 
@@ -165,8 +162,7 @@ namespace Garberia.UnityCodeAssist.ProjectData
         public (string, string, string)[] GetChildrenIndices(string component)
         {
             if (string.IsNullOrEmpty(component)) { throw new ArgumentNullException(nameof(component)); }
-            if (componentReferences.TryGetValue(component, out GameObject go)) { }
-            else { return null; }
+            if (!componentReferences.TryGetValue(component, out GameObject go)) { return null; }
 
             var dat = new List<(string, string, string)>();
 
@@ -175,7 +171,7 @@ namespace Garberia.UnityCodeAssist.ProjectData
                 var childGoId = go.ChildrenIds[i];
                 if (gameObjectData.TryGetValue(childGoId, out GameObject childGo))
                 {
-                    var curDisplay = (i.ToString());
+                    var curDisplay = i.ToString();
                     var itemT1 = childGo.Name;
                     var itemT2 = string.Empty;
 
@@ -201,8 +197,7 @@ namespace Garberia.UnityCodeAssist.ProjectData
         public (string, string, string)[] GetChildrenNames(string component)
         {
             if (string.IsNullOrEmpty(component)) { throw new ArgumentNullException(nameof(component)); }
-            if (componentReferences.TryGetValue(component, out GameObject go)) { }
-            else { return null; }
+            if (!componentReferences.TryGetValue(component, out GameObject go)) { return null; }
 
             var dat = new List<(string, string, string)>();
 
@@ -233,8 +228,7 @@ namespace Garberia.UnityCodeAssist.ProjectData
         public string[] GetChildAtIndex(string component, int index)
         {
             if (string.IsNullOrEmpty(component)) { throw new ArgumentNullException(nameof(component)); }
-            if (componentReferences.TryGetValue(component, out GameObject go)) { }
-            else { return null; }
+            if (!componentReferences.TryGetValue(component, out GameObject go)) { return null; }
 
             var result = new List<string>();
             if (index >= go.ChildrenIds.Length)
@@ -245,8 +239,7 @@ namespace Garberia.UnityCodeAssist.ProjectData
             var childGoId = go.ChildrenIds[index];
             if (gameObjectData.TryGetValue(childGoId, out GameObject childGo))
             {
-                var res = childGo.Name;
-                result.Add(res);
+                result.Add(childGo.Name);
             }
 
             return result.Distinct().ToArray();
@@ -255,8 +248,7 @@ namespace Garberia.UnityCodeAssist.ProjectData
         public string[] GetParent(string component)
         {
             if (string.IsNullOrEmpty(component)) { throw new ArgumentNullException(nameof(component)); }
-            if (componentReferences.TryGetValue(component, out GameObject go)) { }
-            else { return null; }
+            if (!componentReferences.TryGetValue(component, out GameObject go)) { return null; }
 
             var result = new List<string>();
             var parentId = go.ParentId;
@@ -268,8 +260,7 @@ namespace Garberia.UnityCodeAssist.ProjectData
             }
             else if (gameObjectData.TryGetValue(parentId, out GameObject parent))
             {
-                var res = parent.Name;
-                result.Add(res);
+                result.Add(parent.Name);
             }
 
             return result.Distinct().ToArray();
