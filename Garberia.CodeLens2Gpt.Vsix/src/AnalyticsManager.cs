@@ -1,6 +1,5 @@
 using Garberia.UnityCodeAssist.ProjectData;
 using Serilog;
-using VSettings = Garberia.UnityCodeAssist.ProjectData.VSSettings;
 
 namespace Garberia.CodeLens2Gpt.Vsix
 {
@@ -18,7 +17,7 @@ namespace Garberia.CodeLens2Gpt.Vsix
         /// </summary>
         public static void Start()
         {
-            if (VSettings.Instance.IsAnalyticEnabled == false)
+            if (VSSettings.Instance.IsAnalyticEnabled == false)
                 return;
 
             StartAux();
@@ -45,14 +44,14 @@ namespace Garberia.CodeLens2Gpt.Vsix
             if (isActive == false)
                 return;
 
-            if (VSettings.Instance.IsAnalyticEnabled == false)
+            if (VSSettings.Instance.IsAnalyticEnabled == false)
                 return;
             GameAnalyticsSDK.Net.GameAnalytics.AddDesignEvent("Gui:" + guiElement);
         }
 
         private static void Flush()
         {
-            if (VSettings.Instance.IsAnalyticEnabled == false)
+            if (VSSettings.Instance.IsAnalyticEnabled == false)
                 return;
 
             Log.Debug("Flushing analytics");

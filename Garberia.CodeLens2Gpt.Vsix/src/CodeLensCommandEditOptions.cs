@@ -115,8 +115,7 @@ namespace Garberia.CodeLens2Gpt.Vsix
 
                 // The page shown is selected by type; GeneralOptionsPage must be registered with
                 // the package for the page to appear.
-                var optionsPageType = typeof(GeneralOptionsPage);
-                package.ShowOptionPage(optionsPageType);
+                package.ShowOptionPage(typeof(GeneralOptionsPage));
             }
             catch (Exception ex)
             {

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System;
 using Serilog;
 using Garberia.CodeLens2Gpt.CodeLensVS.UI;
-using CommonData = Garberia.CodeLens2Gpt.CodeLensVS.UI.Model.InstructionData;
+using Garberia.CodeLens2Gpt.CodeLensVS.UI.Model;
 using AnalyticsCodeLens2Gpt = Garberia.UnityCodeAssist.ProjectData.AnalyticsCodeLens2Gpt;
 
 namespace Garberia.CodeLens2Gpt.Vsix {
@@ -65,7 +65,7 @@ namespace Garberia.CodeLens2Gpt.Vsix {
         /// </summary>
         void AddRow() {
             var column1Text = "Title";
-            var column2Text = CommonData.InstructionKind.Tell.ToString();
+            var column2Text = InstructionData.InstructionKind.Tell.ToString();
             var column3Text = "Write the prompt to be sent to ChatGPT here";
             listView1.Items.Add(new PromptListViewData(column1Text, column2Text, column3Text));
             listView1.SelectedIndex = listView1.Items.Count - 1;

@@ -12,7 +12,7 @@ using System.Text;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using Garberia.UnityCodeAssist.Common;
-using VSettings = Garberia.UnityCodeAssist.ProjectData.VSSettings;
+using Garberia.UnityCodeAssist.ProjectData;
 
 namespace Garberia.CodeLens2Gpt.Vsix
 {
@@ -104,7 +104,7 @@ namespace Garberia.CodeLens2Gpt.Vsix
         /// </summary>
         public static SentryEvent? SentryBeforeSend(SentryEvent sentryEvent)
         {
-            if (VSettings.Instance.IsErrorTrackingEnabled == false)
+            if (VSSettings.Instance.IsErrorTrackingEnabled == false)
                 return null;
 
             // filter out TaskCanceledException
