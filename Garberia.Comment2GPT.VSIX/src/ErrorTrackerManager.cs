@@ -42,7 +42,7 @@ namespace Garberia.Comment2GPT.VSIX
         public static LoggerConfiguration AttachSentrySink(Serilog.Configuration.LoggerSinkConfiguration loggerConfiguration)
         {
             var clientInfo = VSCommonTools.Instance.VsVersion;
-            var lc = loggerConfiguration.Sentry(o =>
+            return loggerConfiguration.Sentry(o =>
             {
                 // Debug and higher are stored as breadcrumbs (default is Information)
                 o.MinimumBreadcrumbLevel = Serilog.Events.LogEventLevel.Debug;
@@ -62,16 +62,11 @@ namespace Garberia.Comment2GPT.VSIX
                 ELogger.AddSentryTag(ErrorTrackerManager.TagIDE, clientInfo);
                 foreach (var tag in ELogger.GetSentryTags())
                 {
-                    var key = tag.name;
-                    var val = tag.value;
                     // Tag names must be unique here, because adding an existing key to the
                     // dictionary throws.
-                    o.DefaultTags.Add(key, val);
+                    o.DefaultTags.Add(tag.name, tag.value);
                 }
             });
-            return lc;
-
-
         }
 
         public static Sentry.SentryEvent SentryBeforeSend(SentryEvent sentryEvent)

@@ -49,11 +49,9 @@ namespace Garberia.Comment2GPT.VSIX
             {
                 if (value != null && value is Platform p)
                 {
-                    var i = (int)p;
-
                     // This throws for any Platform value outside 0 to 3, so every new enum member
                     // needs a display name added at the same index.
-                    return _values[i];
+                    return _values[(int)p];
                 }
             }
             return base.ConvertTo(context, culture, value, destinationType);
