@@ -55,13 +55,13 @@ public class AudioManager : MonoBehaviour
 
     public void PlaySoundBackgroud() {
         // Obtenha o AudioSource do objeto
-        AudioSource audioSource0 = GetComponent<AudioSource>();
+        AudioSource audioSource = GetComponent<AudioSource>();
 
         // Configure o AudioSource para tocar a música de fundo
-        audioSource0.clip = backgroundMusic;
+        audioSource.clip = backgroundMusic;
 
          // Toque o som
-        audioSource0.Play();
+        audioSource.Play();
     }
 
 

@@ -33,12 +33,12 @@ public class OrderManager : MonoBehaviour
         EmojiSetter emojiSetter = box.GetComponentInChildren<EmojiSetter>(); // Obtém o componente EmojiSetter do prefab da caixa
 
         // Gera um emoji aleatório
-        var t = EmojiDictionary.GetRandomEmojiAndName();
+        var randomEmoji = EmojiDictionary.GetRandomEmojiAndName();
 
         // Define o emoji na caixa
-        emojiSetter.SetEmoji(t.emoji);
+        emojiSetter.SetEmoji(randomEmoji.emoji);
         OrderActions orderActions = box.GetComponent<OrderActions>();
-        orderActions.SetName(t.name);
+        orderActions.SetName(randomEmoji.name);
     }
 
 
