@@ -125,10 +125,10 @@ namespace Garberia.CodeLens2Gpt.Vsix
 
                 // Only a text that parses as a Guid is accepted; it identifies which details
                 // control handles the copy.
-                if (!Guid.TryParse(argStr, out var codeLensDataPackagePointId))
+                if (!Guid.TryParse(argStr, out var dataPointId))
                     throw new InvalidOperationException(nameof(CodeLensCommandCopyMessage) + " requires an argument of type Guid.");
 
-                CodeLensDetailsControl.OnCommandExecute(codeLensDataPackagePointId, CodeLensCommandTypes.CopyMessageToClipboard);
+                CodeLensDetailsControl.OnCommandExecute(dataPointId, CodeLensCommandTypes.CopyMessageToClipboard);
             }
             catch (Exception ex)
             {

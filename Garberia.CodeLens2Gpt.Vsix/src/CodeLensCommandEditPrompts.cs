@@ -114,7 +114,7 @@ namespace Garberia.CodeLens2Gpt.Vsix
                     throw new InvalidCastException();
                 var argStr = oleEvent.InValue as string ?? throw new InvalidOperationException(nameof(CodeLensCommandEditPrompts) + " requires an argument.");
 
-                if (!Guid.TryParse(argStr, out var codeLensDataPackagePointId))
+                if (!Guid.TryParse(argStr, out var dataPointId))
                     throw new InvalidOperationException(nameof(CodeLensCommandEditPrompts) + " requires an argument of type Guid.");
 
                 // The call returns right away; the window is shown asynchronously and its own

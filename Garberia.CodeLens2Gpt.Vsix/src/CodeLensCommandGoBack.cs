@@ -121,10 +121,10 @@ namespace Garberia.CodeLens2Gpt.Vsix
 
                 // The argument must parse as a Guid, which selects the details control that goes
                 // back.
-                if (!Guid.TryParse(argStr, out var codeLensDataPackagePointId))
+                if (!Guid.TryParse(argStr, out var dataPointId))
                     throw new InvalidOperationException(nameof(CodeLensCommandGoBack) + " requires an argument of type Guid.");
 
-                CodeLensDetailsControl.OnCommandExecute(codeLensDataPackagePointId, CodeLensCommandTypes.GoBack);
+                CodeLensDetailsControl.OnCommandExecute(dataPointId, CodeLensCommandTypes.GoBack);
             }
             catch (Exception ex)
             {
